@@ -125,7 +125,7 @@ namespace AlvaBex
                 try
                 {
                     ProbeResult r = civ ? RadioProbe.ProbeIcom(port, addr, log, cancel) : RadioProbe.ProbeCat(port, log, cancel);
-                    text = Describe(r);
+                    text = cancelProbe && !r.Found ? "Deteksi dibatalkan." : Describe(r);
                 }
                 catch (Exception e)
                 {

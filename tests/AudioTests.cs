@@ -88,16 +88,20 @@ namespace AlvaBex.Tests
         }
 
         [Fact]
-        public void TwoToneAlternatesEveryQuarterSecond()
+        public void TwoToneAlternatesEveryQuarterSecondUntilWindowCloses()
         {
             string path = Temp("alvabex-two.raw");
             Environment.SetEnvironmentVariable("WINMM_OUT", path);
-            using (var tone = new ToneOut { TwoTone = true })
-            {
-                tone.Start(-1);
-                Ui.WaitFor(() => false, 700);
-            }
+            var f = Ui.Open();
+            Ui.Find<TabControl>(f, "tabs").SelectedIndex = 2;
+            Ui.Find<CheckBox>(f, "chkTwoTone").Checked = true;
+            Ui.Find<Button>(f, "btnTune").PerformClick();
+            Ui.WaitFor(() => false, 700);
+            f.Close();
             Environment.SetEnvironmentVariable("WINMM_OUT", null);
+            long written = new FileInfo(path).Length;
+            Ui.WaitFor(() => false, 200);
+            Assert.Equal(written, new FileInfo(path).Length);
             float[] s = ReadPcm(path);
             Assert.Equal(700, Dominant(s, 4000));
             Assert.Equal(1900, Dominant(s, 16000));

@@ -87,7 +87,7 @@ namespace AlvaBex.Tests
                 Ui.WaitFor(() => false, 300);
                 Ui.Find<Button>(f, "btnCancel").PerformClick();
                 Assert.True(Ui.WaitFor(() => detect.Enabled, 1000));
-                Assert.Contains("tidak ditemukan", Ui.Find<TextBox>(f, "txtResult").Text);
+                Assert.Equal("Deteksi dibatalkan.", Ui.Find<TextBox>(f, "txtResult").Text);
             }
         }
 
