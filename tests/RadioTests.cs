@@ -94,7 +94,7 @@ namespace AlvaBex.Tests
         [Fact]
         public void DetectNeedsAnOpenablePort()
         {
-            var radio = new Radio("/dev/ttyUSB77", "icom", "94", 19200);
+            using (var radio = new Radio("/dev/ttyUSB77", "icom", "94", 19200))
             using (var f = Ui.Open())
             {
                 var detect = Ui.Find<Button>(f, "btnDetect");
@@ -104,7 +104,7 @@ namespace AlvaBex.Tests
                 Assert.True(detect.Enabled);
 
                 Ui.Find<ListView>(f, "listPorts").Items.Cast<ListViewItem>().Single(i => i.Text == radio.Path).Selected = true;
-                radio.Dispose();
+                radio.Dispose(); // the port goes away, so opening it fails
                 detect.PerformClick();
                 Assert.True(Ui.WaitFor(() => detect.Enabled, 3000));
                 Assert.StartsWith("Gagal", result.Text);
