@@ -74,7 +74,6 @@ namespace AlvaBex
             numFreq.ValueChanged += delegate { tone.FrequencyHz = (float)numFreq.Value; };
             trkVolume.ValueChanged += delegate { tone.Volume = trkVolume.Value / 100f; };
             chkTwoTone.CheckedChanged += delegate { tone.TwoTone = chkTwoTone.Checked; };
-            tone.FrequencyHz = (float)numFreq.Value; tone.Volume = trkVolume.Value / 100f;
             // The analyzer is fed on the audio thread; the UI only reads its latest results.
             audioIn.Samples += delegate(float[] f) { var a = analyzer; if (a != null) a.Add(f); };
             timer.Tick += delegate { ShowLevel(); };
