@@ -119,7 +119,7 @@ namespace AlvaBex {
             // evt must outlive the device handle, so Stop disposes it only after waveInClose.
             int rc = WinMM.waveInOpen(out hWave, device, ref fmt, evt.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, WinMM.CALLBACK_EVENT);
             // Clearing hWave keeps Stop from touching a handle that never opened.
-            if (rc != 0) { hWave = IntPtr.Zero; throw new Exception("Input audio tidak bisa dibuka (kode " + rc + "). Mungkin sedang dipakai aplikasi lain atau izin mikrofon Windows dimatikan."); }
+            if (rc != 0) { hWave = IntPtr.Zero; evt.Dispose(); evt = null; throw new Exception("Input audio tidak bisa dibuka (kode " + rc + "). Mungkin sedang dipakai aplikasi lain atau izin mikrofon Windows dimatikan."); }
             hdrSize = Marshal.SizeOf(typeof(WinMM.WAVEHDR));
             // All buffers are queued before waveInStart so recording has somewhere to write from
             // the first sample.
@@ -216,7 +216,7 @@ namespace AlvaBex {
             var fmt = WinMM.Mono16(Rate);
             evt = new System.Threading.AutoResetEvent(false);
             int rc = WinMM.waveOutOpen(out hWave, device, ref fmt, evt.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, WinMM.CALLBACK_EVENT);
-            if (rc != 0) { hWave = IntPtr.Zero; throw new Exception("Output audio tidak bisa dibuka (kode " + rc + ")."); }
+            if (rc != 0) { hWave = IntPtr.Zero; evt.Dispose(); evt = null; throw new Exception("Output audio tidak bisa dibuka (kode " + rc + ")."); }
             hdrSize = Marshal.SizeOf(typeof(WinMM.WAVEHDR));
             // Starting from zero amplitude makes the tone fade in instead of clicking.
             curAmp = 0; phase = 0;
