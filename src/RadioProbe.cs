@@ -91,9 +91,9 @@ namespace AlvaBex
                 // program's own address, i.e. an echo.
                 if (f.Length < 3) continue;
                 if (f[1] == 0xE0) { res.EchoSeen = true; continue; } // echo sendiri
-                byte sender = f[1], dst = f[2];
+                byte sender = f[1], command = f[2];
                 bool freqRead = false;
-                if (dst == 0x03 || dst == 0x00)
+                if (command == 0x03 || command == 0x00)
                 {
                     // Frequency is five BCD bytes starting at f[3], low digits first. Bytes 00 50
                     // 07 14 00 give 14,075,000 Hz.
@@ -101,7 +101,7 @@ namespace AlvaBex
                 }
                 // OK (FB), NG (FA) or command 01/04 frames also prove a radio answered, even
                 // without a frequency.
-                if (freqRead || dst == 0xFB || dst == 0xFA || dst == 0x01 || dst == 0x04)
+                if (freqRead || command == 0xFB || command == 0xFA || command == 0x01 || command == 0x04)
                 {
                     res.Found = true; res.Baud = baud;
                     res.Address = sender.ToString("X2");
