@@ -120,7 +120,7 @@ namespace AlvaBex
             while (sw.ElapsedMilliseconds < ms)
             {
                 int n = sp.BytesToRead;
-                if (n > 0) { n = sp.Read(tmp, 0, System.Math.Min(n, tmp.Length)); for (int i = 0; i < n; i++) buf.Add(tmp[i]); res.AnyData = true; }
+                if (n > 0) { n = sp.Read(tmp, 0, Math.Min(n, tmp.Length)); for (int i = 0; i < n; i++) buf.Add(tmp[i]); res.AnyData = true; }
                 else Thread.Sleep(5);
             }
             return ParseIcom(buf);
@@ -233,7 +233,7 @@ namespace AlvaBex
             sp.ReadTimeout = 300; sp.WriteTimeout = 500;
             sp.Open();
             sp.DtrEnable = false; sp.RtsEnable = false;
-            System.Threading.Thread.Sleep(30);
+            Thread.Sleep(30);
             sp.DiscardInBuffer();
             return sp;
         }
