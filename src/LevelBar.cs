@@ -78,11 +78,11 @@ namespace AlvaBex
             g.DrawRectangle(Pens.Silver, 0, 0, Width - 1, h);
             using (Font f = new Font("Segoe UI", 7f))
             {
-                for (int hz = 500; hz <= 3500; hz += 500)
+                for (int hz = 500; hz <= LevelAnalyzer.MaxHz; hz += 500)
                 {
                     // The grid maps 100..3500 Hz across the width. On a 680 px control, 500 Hz
                     // sits at x = 80.
-                    float x = (float)((hz - 100.0) / 3400.0 * Width);
+                    float x = (float)((hz - LevelAnalyzer.MinHz) / (LevelAnalyzer.MaxHz - LevelAnalyzer.MinHz) * Width);
                     using (Pen p = new Pen(Color.FromArgb(235, 238, 242)))
                         g.DrawLine(p, x, 1, x, h - 1);
                     g.DrawString(hz.ToString(), f, Brushes.DimGray, Math.Min(x - 10, Width - 26), h + 1);
