@@ -97,7 +97,7 @@ namespace AlvaBex
                 g.DrawString("Spektrum audio (mulai dengar untuk melihat sinyal)", Font, Brushes.Silver, 8, 8);
                 return;
             }
-            float min = Enumerable.Min(db), max = Enumerable.Max(db);
+            float min = db.Min(), max = db.Max();
             // Each paint moves floor and ceiling 20% toward their targets. With floor -60 and min
             // -80, the target is -75 and the new floor is -63.
             floor += ((min + 5) - floor) * 0.2f;
