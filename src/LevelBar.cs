@@ -102,7 +102,7 @@ namespace AlvaBex
             // -80, the target is -75 and the new floor is -63.
             floor += ((min + 5) - floor) * 0.2f;
             // The ceiling target is at least 30 dB above the floor.
-            ceil += ((Math.Max(max, floor + 30)) - ceil) * 0.2f;
+            ceil += (Math.Max(max, floor + 30) - ceil) * 0.2f;
             // Two extra points close the filled polygon along the baseline at both ends.
             PointF[] pts = new PointF[db.Length + 2];
             for (int x = 0; x < db.Length; x++)
