@@ -32,7 +32,7 @@ namespace AlvaBex {
                 double x = v; sq += x * x;
                 // More than two samples above 0.98 of full scale in one buffer set Clipping.
                 double a = Math.Abs(x); if (a > peak) peak = a; if (a > 0.98) clip++;
-                hist[pos] = (float)x; pos = (pos + 1) % N;
+                hist[pos] = v; pos = (pos + 1) % N;
             }
             filled = Math.Min(N, filled + s.Length);
             // Max(1, ...) guards against an empty buffer. The 1e-7 floor below limits the readings
